@@ -23,10 +23,11 @@ public class HostTests : IDisposable
 
     public void Dispose() => Directory.Delete(dataHome, true);
 
-    private string WriteSettings(string script, string python = "/usr/bin/python3", bool withPython = true)
+    // A null python leaves that key out.
+    private string WriteSettings(string script, string? python = "/usr/bin/python3")
     {
         var settings = new Dictionary<string, string> { ["extension_id"] = "testid", ["script"] = script, ["broker_directory"] = "/broker" };
-        if (withPython) settings["python"] = python;
+        if (python != null) settings["python"] = python;
         Directory.CreateDirectory(Folder);
         string path = Path.Combine(Folder, "native-config.json");
         File.WriteAllText(path, JsonSerializer.Serialize(settings));
@@ -111,7 +112,7 @@ public class HostTests : IDisposable
     {
         Assert.Equal(5, Run([], true, Origin).Code);
 
-        WriteSettings(EchoStub, withPython: false);
+        WriteSettings(EchoStub, python: null);
         Assert.Equal(5, Run([], true, Origin).Code);
         Assert.Equal("host_failed", Phase());
     }
