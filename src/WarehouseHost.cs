@@ -141,7 +141,7 @@ internal static class WarehouseHost
     private static void ForwardFrames(Stream input, Stream output)
     {
         byte[] header = new byte[4];
-        while (ReadExact(input, header, 4, true))
+        while (ReadExact(input, header, header.Length, true))
         {
             // Little-endian: bytes 10 00 00 00 (hex) give 16.
             uint length = (uint)header[0] | ((uint)header[1] << 8) | ((uint)header[2] << 16) | ((uint)header[3] << 24);
